@@ -95,7 +95,7 @@ public static class PatchesMod
     /// methods are not hooked by a second Harmony instance. Falls back to plain Harmony when no
     /// shared provider is loaded.
     /// </summary>
-    internal static void PatchShared(Harmony harmony, MethodBase target, MethodInfo prefix, MethodInfo postfix)
+    internal static void PatchShared(Harmony harmony, MethodBase target, MethodInfo prefix = null, MethodInfo postfix = null)
     {
         if (!_sharedTried)
         {
