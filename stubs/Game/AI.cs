@@ -373,7 +373,7 @@ public static class ReservationManager
             byFaction.Remove(agent.Faction);
     }
 
-    internal static void CleanReservationsOf(Agent agent)
+    public static void CleanReservationsOf(Agent agent)
     {
         foreach (var entity in EntityReservations.Keys.ToList())
             CleanReservationForAgent(entity, agent);

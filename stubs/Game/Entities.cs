@@ -245,7 +245,11 @@ public class Agent : Entity
         task.Start();
     }
 
-    public void StopCurrentTask() => activeTask = null;
+    public void StopCurrentTask()
+    {
+        activeTask = null;
+        ReservationManager.CleanReservationsOf(this);
+    }
 
     /// <summary>
     /// One tick: with no task, the next queued one or the first task a worker offers; then the

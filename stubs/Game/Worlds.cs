@@ -3,6 +3,7 @@
  * player looks at, and the expedition under way. Not the game; only what the mod uses and what
  * the host's part needs to open, save, load and close a world.
  */
+using Ascent.Entities;
 using Ascent.Maps;
 using Dec;
 
@@ -28,11 +29,12 @@ public class World
     public ExpeditionManager ExpeditionManager { get; } = new();
     internal IEnumerable<Map> Maps => new[] { HomeMap, ActiveMap, ExpeditionManager.Current?.Destination?.ExpeditionMap }.Where(m => m != null).Distinct();
 
-    /// <summary>Makes this the active world; the last one is closed.</summary>
+    /// <summary>Makes this the active world, ticking each frame; the last one is closed.</summary>
     public void Open()
     {
         Close();
         Active = this;
+        if (Godot.Engine.GetMainLoop() is Godot.SceneTree tree) tree.ProcessFrame += Tick;
     }
 
     public static event Action Closed;
@@ -40,8 +42,20 @@ public class World
     public static void Close()
     {
         if (Active == null) return;
+        if (Godot.Engine.GetMainLoop() is Godot.SceneTree tree) tree.ProcessFrame -= Active.Tick;
         Active = null;
         Closed?.Invoke();
+    }
+
+    /// <summary>One frame of play: every agent acts, then every grid updates.</summary>
+    private void Tick()
+    {
+        const double delta = 1 / 60.0;
+        foreach (var map in Maps.ToList())
+        {
+            foreach (var agent in map.GetSpawnedEntities<Agent>().ToList()) agent.Tick(delta);
+            map.ElectricGrid.Update(delta);
+        }
     }
 
     public void RecordReadPostProcess() { }
