@@ -10,6 +10,14 @@ using Xunit;
 
 namespace Patches.Tests;
 
+/// <summary>Every test class derives from this, so the game is started before its first test.</summary>
+public abstract class GameTest
+{
+    protected static readonly Game Game = Game.Instance;
+
+    static GameTest() { }
+}
+
 public sealed class Game
 {
     public static readonly Game Instance = new();

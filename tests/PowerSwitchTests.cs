@@ -10,9 +10,8 @@ using Xunit;
 
 namespace Patches.Tests;
 
-public class PowerSwitchTests
+public class PowerSwitchTests : GameTest
 {
-    private static readonly Game Game = Game.Instance;
     private static OrderDec Off => Database<OrderDec>.Get("AshPowerSwitchOff");
     private static OrderDec On => Database<OrderDec>.Get("AshPowerSwitchOn");
 

@@ -4,9 +4,8 @@ using Xunit;
 
 namespace Patches.Tests;
 
-public class StartTests
+public class StartTests : GameTest
 {
-    private static readonly Game Game = Game.Instance;
 
     [Fact]
     public void TheGameModLoaderStartsEveryFix()
