@@ -22,6 +22,9 @@ public static class Scene
         return map;
     }
 
+    /// <summary>Saves the active world and loads it back; the loaded world is active.</summary>
+    public static World Reload() => SaveData.Write(World.Active).Read();
+
     public static T Spawn<T>(this Map map, T entity, int x, int z) where T : Entity
     {
         map.Spawn(entity, new Vector3I(x, 0, z));

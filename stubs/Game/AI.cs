@@ -176,7 +176,7 @@ public class Toil
     public virtual float GetFacingAngle() => 0f;
 }
 
-/// <summary>Steps the agent to the nearest cell that ends the path, one tick.</summary>
+/// <summary>Steps the agent to the nearest cell that ends the path, in one tick, when a route is priced.</summary>
 public class ToilMove : Toil
 {
     private readonly Vector3 destination;
@@ -190,8 +190,9 @@ public class ToilMove : Toil
 
     public override bool DoWork(double deltaTime)
     {
-        var end = Agent.PathFinder?.PathEnd(Agent.PositionWorld.ToMapSpace(), destination.ToMapSpace(), endBehavior);
-        if (end is { } cell) Agent.PositionWorld = cell.ToWorldSpace();
+        var start = Agent.PositionWorld.ToMapSpace();
+        var end = Agent.PathFinder?.PathEnd(start, destination.ToMapSpace(), endBehavior);
+        if (end is { } cell && Agent.PathFinder.PathCost(start, cell) < float.MaxValue) Agent.PositionWorld = cell.ToWorldSpace();
         return true;
     }
 }

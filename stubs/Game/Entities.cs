@@ -36,6 +36,7 @@ public class Component
 
     public virtual void OnSpawn() { }
     public virtual void OnDespawn() { }
+    public virtual void Record(Recorder recorder) { }
 }
 
 public class Entity
@@ -96,6 +97,7 @@ public class Entity
         {
             var components = new List<Component>(Components);
             recorder.Record(ref components, "components");
+            for (int i = 0; i < components.Count; i++) components[i].Record(recorder.Scope("component" + i));
         }
         else
             recorder.Record(ref componentsToLoad, "components");
@@ -295,6 +297,12 @@ public class Item : Entity
 
     public bool InContainer => StorageContainer != null;
     public Entity StorageContainer { get; set; }
+
+    public override void Record(Recorder recorder)
+    {
+        base.Record(recorder);
+        recorder.Record(ref ParentInventory, "parentInventory");
+    }
 }
 
 public class Weapon : Item

@@ -297,6 +297,35 @@ public class Pathfinder
     public bool Reachable(Vector3I startMapSpace, Vector3I endMapSpace, PathEndBehavior endBehavior, Agent agent) =>
         PathEnd(startMapSpace, endMapSpace, endBehavior) != null;
 
+    /// <summary>
+    /// The cost of the route from start to end through the regions' portals, priced by each
+    /// region's portal-to-portal costs; float.MaxValue when no route is found.
+    /// </summary>
+    public float PathCost(Vector3I start, Vector3I end)
+    {
+        var regions = map.RegionManager.RegionMap();
+        Region At(Vector3I c) => map.Data.BoundsAabbI.HasPoint(c) ? regions[c.Y, c.X, c.Z] : null;
+        Region from = At(start), to = At(end);
+        if (from == null || to == null) return float.MaxValue;
+        if (from == to) return TaskUtility.Distance(start, end);
+        var done = new HashSet<Portal>();
+        var open = new PriorityQueue<(Region Region, int Index), float>();
+        var exits = from.Portals();
+        for (int i = 0; i < exits.Length; i++) open.Enqueue((from, i), TaskUtility.Distance(start, exits[i].From) + 1);
+        while (open.TryDequeue(out var node, out var cost))
+        {
+            var portal = node.Region.Portals()[node.Index];
+            var next = At(portal.To);
+            if (!done.Add(portal) || next == null || !portal.TraversableBy(agent)) continue;
+            if (next == to) return cost + TaskUtility.Distance(portal.To, end);
+            var nextPortals = next.Portals();
+            int entry = Array.FindIndex(nextPortals, p => At(p.To) == node.Region);
+            for (int j = 0; j < nextPortals.Length; j++)
+                if (j != entry) open.Enqueue((next, j), cost + next.PortalToPortalCost(entry, j) + 1);
+        }
+        return float.MaxValue;
+    }
+
     /// <summary>The nearest walkable cell, reached from start, that ends the path; null if none.</summary>
     internal Vector3I? PathEnd(Vector3I start, Vector3I end, PathEndBehavior endBehavior)
     {
