@@ -344,9 +344,9 @@ public class SkillDec : Dec.Dec { }
 
 public static class SkillDecOf
 {
-    public static SkillDec Cooking => Database<SkillDec>.Get("Cooking");
-    public static SkillDec Tailoring => Database<SkillDec>.Get("Tailoring");
-    public static SkillDec Mechanics => Database<SkillDec>.Get("Mechanics");
+    public static readonly SkillDec Cooking = new() { DecName = "Cooking" };
+    public static readonly SkillDec Tailoring = new() { DecName = "Tailoring" };
+    public static readonly SkillDec Mechanics = new() { DecName = "Mechanics" };
 }
 
 public class RecipeDec : Dec.Dec

@@ -148,14 +148,14 @@ public class TraversableWallLayer
     private readonly Map _map;
     internal TraversableWallLayer(Map map) => _map = map;
 
-    /// <summary>A step is open when both cells are on the map and walkable.</summary>
-    public bool IsTraversable(Vector3I cell, Direction direction)
-    {
-        var to = cell + direction.ToVector3I();
-        var layer = _map.MapDataCache.GetTraversableTileTypeLayer();
-        return _map.Data.BoundsAabbI.HasPoint(cell) && _map.Data.BoundsAabbI.HasPoint(to)
-            && layer.GetData(cell) == TraversableTypeDecOf.Walkable && layer.GetData(to) == TraversableTypeDecOf.Walkable;
-    }
+    /// <summary>A step is open unless it leaves the map (the stand-in has no thin walls).</summary>
+    public bool IsTraversable(Vector3I cell, Direction direction) =>
+        _map.Data.BoundsAabbI.HasPoint(cell) && _map.Data.BoundsAabbI.HasPoint(cell + direction.ToVector3I());
+
+    /// <summary>A step that is open and ends on a walkable cell.</summary>
+    internal bool CanStep(Vector3I cell, Direction direction) =>
+        IsTraversable(cell, direction)
+        && _map.MapDataCache.GetTraversableTileTypeLayer().GetData(cell + direction.ToVector3I()) == TraversableTypeDecOf.Walkable;
 }
 
 public class MapDataCache
@@ -250,7 +250,7 @@ public class RegionManager
                 foreach (var d in Enum.GetValues<Direction>())
                 {
                     var next = cell + d.ToVector3I();
-                    if (walls.IsTraversable(cell, d) && Chunk(next) == Chunk(start) && regions[next.Y, next.X, next.Z] == null)
+                    if (walls.CanStep(cell, d) && Chunk(next) == Chunk(start) && regions[next.Y, next.X, next.Z] == null)
                     {
                         regions[next.Y, next.X, next.Z] = region;
                         open.Enqueue(next);
@@ -265,7 +265,7 @@ public class RegionManager
             foreach (var d in Enum.GetValues<Direction>())
             {
                 var next = cell + d.ToVector3I();
-                if (walls.IsTraversable(cell, d) && regions[next.Y, next.X, next.Z] is { } to && to != from
+                if (walls.CanStep(cell, d) && regions[next.Y, next.X, next.Z] is { } to && to != from
                     && !from.portals.Any(p => regions[p.To.Y, p.To.X, p.To.Z] == to))
                     from.portals.Add(new Portal { From = cell, To = next });
             }
@@ -290,6 +290,9 @@ public class Pathfinder
         this.map = map;
         this.agent = agent;
     }
+
+    /// <summary>Cell searches run, by every pathfinder.</summary>
+    public static long Searches;
 
     public bool IsPathReachable(Vector3 destination) =>
         Reachable(agent.PositionWorld.ToMapSpace(), destination.ToMapSpace(), PathEndBehavior.Destination, agent);
@@ -329,6 +332,7 @@ public class Pathfinder
     /// <summary>The nearest walkable cell, reached from start, that ends the path; null if none.</summary>
     internal Vector3I? PathEnd(Vector3I start, Vector3I end, PathEndBehavior endBehavior)
     {
+        Searches++;
         var layer = map.MapDataCache.GetTraversableTileTypeLayer();
         var walls = map.MapDataCache.GetTraversableWallLayer();
         if (!map.Data.BoundsAabbI.HasPoint(start) || layer.GetData(start) != TraversableTypeDecOf.Walkable) return null;
@@ -342,7 +346,7 @@ public class Pathfinder
             var cell = open.Dequeue();
             if (Ends(cell)) return cell;
             foreach (var d in Enum.GetValues<Direction>())
-                if (walls.IsTraversable(cell, d) && seen.Add(cell + d.ToVector3I()))
+                if (walls.CanStep(cell, d) && seen.Add(cell + d.ToVector3I()))
                     open.Enqueue(cell + d.ToVector3I());
         }
         return null;
