@@ -34,6 +34,7 @@ public class PowerSwitchTests : GameTest
         Game.Frames(1);
         Assert.True(pc.HasPower);
 
+        Assert.EndsWith("AshPowerSwitchOff.png", Off.Icon.ResourcePath);
         Assert.False(map.OrderManager.GiveOrder(lamp, On));
         Assert.True(map.OrderManager.GiveOrder(lamp, Off));
         Game.Frames(70);

@@ -29,7 +29,7 @@ public static class Parser
     /// Creates every dec in the folder's XML files, registers each under its own type and every
     /// base dec type, fills its fields, then calls PostLoad on each, in file order.
     /// </summary>
-    public static List<Dec> LoadDirectory(string folder, Action<string> reporter)
+    public static void LoadDirectory(string folder, Action<string> reporter)
     {
         var made = new List<(Dec dec, XElement xml)>();
         foreach (var file in Directory.EnumerateFiles(folder, "*.xml").OrderBy(f => f))
@@ -55,7 +55,6 @@ public static class Parser
                 Fill(dec, field, reporter);
         foreach (var (dec, _) in made)
             dec.PostLoad(reporter);
-        return made.Select(m => m.dec).ToList();
     }
 
     private static void Fill(Dec dec, XElement xml, Action<string> reporter)

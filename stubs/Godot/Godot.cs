@@ -31,7 +31,6 @@ public struct Vector3
     public float X, Y, Z;
     public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
     public static Vector3 One => new(1, 1, 1);
-    public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public override string ToString() => $"({X}, {Y}, {Z})";
 }
 
@@ -54,9 +53,7 @@ public static class Mathf
     public static int RoundToInt(float s) => (int)Math.Round(s);
 }
 
-public class GodotObject { }
-
-public class Node : GodotObject
+public class Node
 {
     private readonly List<Node> _children = new();
     public string Name { get; set; }
@@ -78,15 +75,14 @@ public class Label : Control
     public string Text { get; set; }
 }
 
-public class Node3D : Node { }
-public class CollisionObject3D : Node3D { }
+public class CollisionObject3D : Node { }
 
-public class DirectionalLight3D : Node3D
+public class DirectionalLight3D : Node
 {
     public float LightEnergy { get; set; } = 1f;
 }
 
-public class Resource : GodotObject
+public class Resource
 {
     public string ResourcePath { get; set; }
 }
@@ -133,7 +129,7 @@ public static class ResourceLoader
     }
 }
 
-public class MainLoop : GodotObject { }
+public class MainLoop { }
 
 public class SceneTree : MainLoop
 {
