@@ -99,6 +99,9 @@ public class PowerSwitchTests : GameTest
         Assert.Equal("Switch: off", Readout(lamps[0]));
         Assert.Equal(Off, lamps[1].Order);
         Assert.Equal("Switch: on", Readout(lamps[1]));
+
+        World.Close();
+        Assert.Equal("Switch: on", Readout(lamps[0]));
     }
 
     [Fact]
