@@ -174,6 +174,18 @@ public class AgentTests : GameTest
     }
 
     [Fact]
+    public void ACellInARegionWithoutPortalsIsReachableFromThatRegion()
+    {
+        var map = Scene.Open(8);
+        var agent = map.SpawnHuman(1, 1);
+        var answered = ReachCount("Answered");
+
+        Assert.True(agent.PathFinder.Reachable(new Vector3I(1, 0, 1), new Vector3I(6, 0, 6), Pathfinder.PathEndBehavior.Destination, agent));
+        Assert.True(agent.PathFinder.Reachable(new Vector3I(1, 0, 1), new Vector3I(2, 0, 1), Pathfinder.PathEndBehavior.Destination, agent));
+        Assert.True(ReachCount("Answered") > answered);
+    }
+
+    [Fact]
     public void AWalkThatDiffersFromTheGameIsDropped()
     {
         var map = new Map(new Vector3I(16, 1, 16), traversalEnabled: false);

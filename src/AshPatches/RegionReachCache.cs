@@ -232,11 +232,8 @@ internal static class RegionReachCache
 			Drop(walks);
 		var reach = Spare.Count > 0 ? Spare.Pop() : new HashSet<Region>();
 		Frontier.Clear();
-		if (start.Portals().Length > 0)
-		{
-			reach.Add(start);
-			Frontier.Enqueue(start);
-		}
+		reach.Add(start);
+		Frontier.Enqueue(start);
 		while (Frontier.Count > 0)
 		{
 			foreach (var portal in Frontier.Dequeue().Portals())
