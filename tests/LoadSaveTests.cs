@@ -19,14 +19,20 @@ public class LoadSaveTests : GameTest
         map.Spawn(new StaticEntity(Scene.Rock), 1, 1);
         map.Spawn(new StaticEntity(Scene.Rock), 2, 5);
         map.Spawn(new Wall(Scene.Rock), 3, 3);
+        map.Spawn(new StaticEntity(Scene.Rock), 1, 0);
+        map.Spawn(new StaticEntity(Scene.Rock), 0, 1);
+        map.SpawnHuman(4, 4);
         var mark = Game.Mark;
 
         var loaded = Scene.Reload().HomeMap;
 
-        Assert.Contains("mountain load fix: skipped 3 per-entity rebuilds; traversal refreshed once for the whole map", Game.LogSince(mark));
-        Assert.Contains("mountain load fix: self-check 2 obstacles / 2 tiles — 0 wrongly walkable ✓", Game.LogSince(mark));
+        Assert.Contains("mountain load fix: skipped 6 per-entity rebuilds; traversal refreshed once for the whole map", Game.LogSince(mark));
+        Assert.Contains("mountain load fix: self-check 4 obstacles / 4 tiles — 0 wrongly walkable ✓", Game.LogSince(mark));
         Assert.Same(TraversableTypeDecOf.Blocked, loaded.MapDataCache.GetTraversableTileTypeLayer().GetData(new Vector3I(2, 0, 5)));
         Assert.Same(TraversableTypeDecOf.Walkable, loaded.MapDataCache.GetTraversableTileTypeLayer().GetData(new Vector3I(2, 0, 4)));
+        Assert.Null(loaded.RegionManager.RegionMap()[0, 2, 5]);
+        var colonist = loaded.GetSpawnedEntities<Human>().Single();
+        Assert.False(colonist.PathFinder.Reachable(new Vector3I(4, 0, 4), Vector3I.Zero, Pathfinder.PathEndBehavior.Destination, colonist));
 
         var still = new Map(new Vector3I(4, 1, 4), traversalEnabled: false);
         new World(still).Open();

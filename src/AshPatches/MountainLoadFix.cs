@@ -2,8 +2,9 @@
  * Harmony hooks wrap the map's entity-restore step. A prefix sets a thread-static flag and zeroes
  * a counter. While that flag is set, a prefix on the map's per-area traversal invalidation returns
  * false and counts each skipped call. A finalizer clears the flag and, if anything was skipped,
- * invalidates the map data cache's traversal once over the whole map bounds. SelfCheck then scans
- * navigation-blocking entities for walkable tiles and logs the result.
+ * invalidates the map data cache's traversal once over the whole map bounds and rebuilds the
+ * regions once. SelfCheck then scans navigation-blocking entities for walkable tiles and logs the
+ * result.
  */
 using System;
 using HarmonyLib;
@@ -97,6 +98,7 @@ internal static class MountainLoadFix
                 // The bounds are copied into a local because the cache takes them by ref.
                 var bounds = __instance.Data.BoundsAabbI;
                 __instance.MapDataCache.InvalidateTraversal(ref bounds);
+                __instance.RegionManager.RegenerateAll();
                 refreshed = true;
             }
             PatchesMod.Log($"mountain load fix: skipped {_skipped} per-entity rebuilds; " +
