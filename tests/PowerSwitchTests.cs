@@ -46,6 +46,12 @@ public class PowerSwitchTests : GameTest
         Assert.True(SpatialUI.HasSpatialControl(lamp, out NoPowerIndicator sign));
         Assert.EndsWith("AshSwitchedOffMarker.png", sign.Texture.ResourcePath);
 
+        map.Despawn(lamp);
+        map.Spawn(lamp, new Vector3I(1, 0, 1));
+        Game.Frames(1);
+        Assert.False(map.ElectricGrid.IsRegistered(pc));
+        Assert.False(pc.HasPower);
+
         Assert.True(map.OrderManager.GiveOrder(lamp, On));
         Game.Frames(70);
 

@@ -785,12 +785,21 @@ internal static class PowerSwitch
 
     // ---- entity hooks -----------------------------------------------------
 
-    private static void SpawnPostfix(Entity ___Entity)
+    private static void SpawnPostfix(PoweredComp __instance, Entity ___Entity)
     {
         // ___Entity is Harmony's injection of the patched PoweredComp's Entity field.
         SwapOrderIcons();
 
-        try { Restore(___Entity); }
+        try
+        {
+            // The game's OnSpawn registered the building again; one that is off leaves the grid.
+            if (IsOff(___Entity))
+            {
+                Cut(___Entity, __instance);
+            }
+
+            Restore(___Entity);
+        }
         catch (Exception ex) { Faults++; PatchesMod.Log("power switch: spawn: " + ex.Message); }
     }
 
