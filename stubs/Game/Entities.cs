@@ -57,7 +57,7 @@ public class Entity
 
     public EntityDec Dec { get; private set; }
     public OrderDec Order { get; set; }
-    public bool IsDestroyed { get; private set; }
+    public bool IsDestroyed { get; }
     public bool IsSpawned => Map != null;
     public Map Map { get; internal set; }
     public Vector3 PositionWorld { get; set; }
@@ -76,12 +76,6 @@ public class Entity
         Components = componentsToLoad ?? new();
         componentsToLoad = null;
         Components.ForEach(c => c.Entity = this);
-    }
-
-    public void Destroy()
-    {
-        IsDestroyed = true;
-        Map?.Despawn(this);
     }
 
     public virtual void Record(Recorder recorder)
