@@ -186,7 +186,7 @@ internal static class PowerSwitch
         MethodInfo saveToFile = AccessTools.Method(typeof(SaveMenu), "StartSaveToFile");
 
         // The save guard needs the save method and all three reflection handles.
-        if (saveToFile != null && _saveBusy != null && _stopTask != null && (object)_queue != null)
+        if (saveToFile != null && _saveBusy != null && _stopTask != null && _queue != null)
         {
             PatchesMod.PatchShared(harmony, saveToFile, M(nameof(SavePrefix)), null);
         }
@@ -832,9 +832,8 @@ internal static class PowerSwitch
                 return;
             }
 
-            Entity e = ___Entity;
             // The text comes from a lambda, so the line follows later switches.
-            WidgetMaker.MakeText("Power Switch", () => IsOff(e) ? "Switch: off" : "Switch: on", parent);
+            WidgetMaker.MakeText("Power Switch", () => IsOff(___Entity) ? "Switch: off" : "Switch: on", parent);
         }
         catch (Exception ex)
         {

@@ -79,7 +79,6 @@ internal static class SolarMoonFix
 			var owner = parent?.GetNodeOrNull("Light Level") as Godot.Label;
 			if (owner == null)
 				return;
-			var panel = __instance;
 			// The generator captures the panel and reads LightLevel and the share on every call;
 			// any exception yields an empty line.
 			foreach (Godot.Node child in owner.GetChildren())
@@ -87,7 +86,7 @@ internal static class SolarMoonFix
 					t.TextGen = () =>
 					{
 						// Example: light level 0.8 at share 0.75 shows about 60 percent.
-						try { var level = (float)_lightLevel.Invoke(panel, null); var line = "Sunlight: " + (level * SunShare(panel.Map, out _)).ToString("P0"); return line; }
+						try { var level = (float)_lightLevel.Invoke(__instance, null); return "Sunlight: " + (level * SunShare(__instance.Map, out _)).ToString("P0"); }
 						catch { return ""; }
 					};
 		}
@@ -100,10 +99,10 @@ internal static class SolarMoonFix
 		// Zero or negative output and panels without a map are left unchanged.
 		if (__result <= 0 || __instance?.Map == null)
 			return;
-		var k = SunShare(__instance.Map, out _);
+		var share = SunShare(__instance.Map, out _);
 		// Example: output 10 at share 0.75 becomes 7.5, rounded to 8; a share of exactly 1 skips
 		// the multiply.
-		if (k < 1f)
-			__result = Godot.Mathf.RoundToInt(__result * k);
+		if (share < 1f)
+			__result = Godot.Mathf.RoundToInt(__result * share);
 	}
 }
