@@ -71,15 +71,15 @@ internal static class ModListGuard
         // to the default context.
         var ctx = AssemblyLoadContext.GetLoadContext(typeof(ModManager).Assembly) ?? AssemblyLoadContext.Default;
         string culprit = null, badDll = null, reason = null;
-        var toldApart = new List<string>();
+        var notRunning = new List<string>();
         // Mods are walked in list order, and mods without an Assembly folder have no code to
         // check. Once a culprit is found, each later mod with code is only collected into
-        // toldApart for the message, and its DLLs are not checked.
+        // notRunning for the message, and its DLLs are not checked.
         foreach (var folder in activeMods)
         {
             var dir = Path.Combine(ModManager.ModFolderPath, folder, "Assembly");
             if (!Directory.Exists(dir)) continue;
-            if (culprit != null) { toldApart.Add(folder); continue; }
+            if (culprit != null) { notRunning.Add(folder); continue; }
             foreach (var dll in Directory.EnumerateFiles(dir, "*.dll"))
             {
                 var why = WhyNotLoaded(ctx, dll);
@@ -105,15 +105,15 @@ internal static class ModListGuard
         var display = DisplayName(culprit);
         PatchesMod.Log($"mod-list guard: the game cleared the mod list after failing to load {culprit}/Assembly/{badDll} ({reason}). " +
                        $"Restored the list with {culprit} turned off. Not running this " +
-                       $"session: {(toldApart.Count == 0 ? "none" : string.Join(", ", toldApart))}.");
+                       $"session: {(notRunning.Count == 0 ? "none" : string.Join(", ", notRunning))}.");
 
         var text =
             $"“{display}” could not be loaded ({badDll}: {reason}). When this happens the game stops " +
             "loading mods and clears your mod list.\n\n" +
             "Patches has restored your mod list with “" + display + "” turned off, so your other mods will load normally the next time you start the game.";
-        if (toldApart.Count > 0)
+        if (notRunning.Count > 0)
             text += "\n\nUntil you restart, these mods are not running: " +
-                    string.Join(", ", toldApart.Select(DisplayName)) +
+                    string.Join(", ", notRunning.Select(DisplayName)) +
                     ". Avoid saving before you restart — a save made now can lose what those mods keep in it.";
         text += "\n\nTo use “" + display + "” again, update or reinstall it, then turn it back on in the Mods menu.";
         Show("A mod could not be loaded", text);
