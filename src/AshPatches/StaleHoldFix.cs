@@ -44,7 +44,7 @@ internal static class StaleHoldFix
 			PatchesMod.Log("stale hold fix: ✗ NOT applied — the game code it depends on has changed.");
 			return;
 		}
-		var planned = 0;
+		var patched = 0;
 		foreach (var (type, prefixMethod) in new (System.Type, string)[]
 		{
 			(typeof(TaskWorker_Craft), nameof(PrefixCraft)),
@@ -62,10 +62,10 @@ internal static class StaleHoldFix
 			}
 			// The prefixes return void, so the game's task search always runs after the release.
 			harmony.Patch(tryGetTask, prefix: new HarmonyMethod(typeof(StaleHoldFix), prefixMethod));
-			planned++;
+			patched++;
 		}
-		if (planned > 0)
-			PatchesMod.Log($"stale hold fix: applied ({planned} of 3 workers)");
+		if (patched > 0)
+			PatchesMod.Log($"stale hold fix: applied ({patched} of 3 workers)");
 	}
 	private static void PrefixCraft(Agent agent) => Release(agent, SkillDecOf.Mechanics);
 	private static void PrefixCook(Agent agent) => Release(agent, SkillDecOf.Cooking);
