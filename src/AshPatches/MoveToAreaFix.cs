@@ -69,7 +69,7 @@ internal static class MoveToAreaFix
             // Computed in long so that large areas cannot overflow int. For example, 64×64×1 gives
             // 4096, which is still left to the game's search on failure, while 65×64×1 gives 4160,
             // which gives up.
-            long bounded = (long)bounds.Size.X * bounds.Size.Y * bounds.Size.Z;
+            long positions = (long)bounds.Size.X * bounds.Size.Y * bounds.Size.Z;
             for (int tries = 0; tries < Tries; tries++)
             {
                 // Godot's integer RandRange includes both ends, so each axis spans Position to
@@ -83,17 +83,17 @@ internal static class MoveToAreaFix
                 {
                     task = new TaskMove(agent, candidate.ToWorldSpace(), objective.Walk, false);
                     __result = true;
-                    if (!_announced && bounded > SweepAtMost)
+                    if (!_announced && positions > SweepAtMost)
                     {
                         _announced = true;
-                        PatchesMod.Log($"move-to-area fix: ✔ {agent.ShortNameOrLabel} found a spot in a {bounds.Size.X}×{bounds.Size.Y}×{bounds.Size.Z} area ({bounded} positions) in {tries + 1} check(s) — first use; not logged again.");
+                        PatchesMod.Log($"move-to-area fix: ✔ {agent.ShortNameOrLabel} found a spot in a {bounds.Size.X}×{bounds.Size.Y}×{bounds.Size.Z} area ({positions} positions) in {tries + 1} check(s) — first use; not logged again.");
                     }
                     return false;
                 }
             }
 
             // Small areas are left to the game's own search; large ones give up.
-            if (bounded <= SweepAtMost) return true;
+            if (positions <= SweepAtMost) return true;
 
             task = null;
             __result = false;
