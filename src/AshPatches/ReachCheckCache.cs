@@ -88,7 +88,7 @@ internal static class ReachCheckCache
 		try
 		{
 			Asked++;
-			if (!Kept.TryGetValue(__instance, out var k))
+			if (!Kept.TryGetValue(__instance, out var entry))
 				return true;
 			var agent = _agent(__instance);
 			var entity = Effective(_entity(__instance));
@@ -98,7 +98,7 @@ internal static class ReachCheckCache
 				return true;
 			// Example: an entry made at frame 100 answers through frame 119; at frame 120 the
 			// difference is 20 and the walk runs again.
-			if (Engine.GetProcessFrames() - k.Frame >= KeepFrames || entity != k.Target || entity.PositionWorld.ToMapSpace() != k.At || RegionOf(agent) != k.From)
+			if (Engine.GetProcessFrames() - entry.Frame >= KeepFrames || entity != entry.Target || entity.PositionWorld.ToMapSpace() != entry.At || RegionOf(agent) != entry.From)
 				return true;
 			// The game's own walk answered false when this entry was made.
 			__result = false;
@@ -129,12 +129,12 @@ internal static class ReachCheckCache
 			var entity = Effective(_entity(__instance));
 			if (agent == null || entity == null)
 				return;
-			var k = Kept.GetOrCreateValue(__instance);
-			k.Frame = Engine.GetProcessFrames();
-			k.Target = entity;
-			k.At = entity.PositionWorld.ToMapSpace();
+			var entry = Kept.GetOrCreateValue(__instance);
+			entry.Frame = Engine.GetProcessFrames();
+			entry.Target = entity;
+			entry.At = entity.PositionWorld.ToMapSpace();
 			// May be null outside the map; a later null region still counts as a match.
-			k.From = RegionOf(agent);
+			entry.From = RegionOf(agent);
 		}
 		catch
 		{
